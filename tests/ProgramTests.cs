@@ -47,6 +47,7 @@ namespace Tests
                         File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
                     }
                     File.WriteAllText(Path.Combine(site, "web.config"), "<configuration />");
+                    File.WriteAllText(Path.Combine(site, "web.config.lwp"), "left from an earlier run");
                     portals[i] = Start(Path.Combine(site, "LabWebPortalCore.dll"), site);
                     Assert.NotNull(await portals[i].StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
                 }
@@ -57,7 +58,7 @@ namespace Tests
                 {
                     string site = Path.Combine(root, "Site" + i);
                     Assert.False(File.Exists(Path.Combine(site, "web.config")));
-                    Assert.True(File.Exists(Path.Combine(site, "web.config.lwp")));
+                    Assert.Equal("<configuration />", File.ReadAllText(Path.Combine(site, "web.config.lwp")));
                     Assert.True(portals[i].WaitForExit(10000), "stand-in still running");
                     Assert.Contains(portals[i].Id + ";" + Path.Combine(site, "LabWebPortalCore.dll") + "|", output);
                 }
